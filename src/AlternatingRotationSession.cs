@@ -94,7 +94,7 @@ namespace Seldavan
                 case MatchCommandKind.PlaceCue:
                     if (phase != MatchPhase.BallInHand) return MatchCommandResult.InvalidPhase;
                     if (!Finite(command.CuePosition.x) || !Finite(command.CuePosition.y) || !simulation.IsFree(command.CuePosition, kitchenPlacement)) return MatchCommandResult.InvalidValue;
-                    simulation.Cue.Position = command.CuePosition; simulation.Cue.InPlay = true; kitchenPlacement = false; phase = MatchPhase.Aiming; Emit(MatchEventKind.BallPlacedInHand, player, position: command.CuePosition); break;
+                    simulation.Cue.Position = command.CuePosition; simulation.Cue.InPlay = true; kitchenPlacement = false; phase = MatchPhase.Aiming; Emit(MatchEventKind.CuePlaced, player, position: command.CuePosition); break;
                 case MatchCommandKind.Shoot:
                     if (phase != MatchPhase.Aiming) return MatchCommandResult.InvalidPhase;
                     if (!ValidDirection(command.Direction) || !ValidTip(command.Tip) || !Finite(command.Power) || command.Power < .01f || command.Power > 1f || !Finite(command.Elevation) || command.Elevation < 0 || command.Elevation > 55) return MatchCommandResult.InvalidValue;

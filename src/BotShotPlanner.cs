@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Ball = Seldavan.PoolSimulation.Ball;
 
 namespace Seldavan
 {
@@ -57,7 +58,7 @@ namespace Seldavan
                 if (!ClearPath(simulation, targetBall.Position, simulation.Pockets[pocketIndex], target)) distance += 8f;
                 float strength = Mathf.Clamp(1.1f + distance * 0.65f, 1.2f, 3.2f);
                 float candidate = -distance;
-                if (difficulty != BotDifficulty.Casual)
+                if (difficulty != BotDifficulty.Beginner)
                 {
                     PoolSimulation shot = simulation.Copy();
                     shot.Shoot(dir, strength, Vector2.zero, 0);
@@ -156,7 +157,7 @@ namespace Seldavan
     public static bool TryPlan(PoolSimulation simulation, CompetitiveRules rules, BotDifficulty difficulty, out BotShotPlan plan)
     {
         if (!TryPlan(simulation, rules, out plan)) return false;
-        if (rules.Break || difficulty == BotDifficulty.Casual) return true;
+        if (rules.Break || difficulty == BotDifficulty.Beginner) return true;
         List<BotShotPlan> candidates = new List<BotShotPlan>(24);
         foreach (PoolSimulation.Ball ballState in simulation.Balls)
         {

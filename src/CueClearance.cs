@@ -1,4 +1,5 @@
 using UnityEngine;
+using Ball = Seldavan.PoolSimulation.Ball;
 
 namespace Seldavan
 {

@@ -94,7 +94,7 @@ namespace Seldavan
                     {
                         aimDirection = command.Direction;
                         aimTip = command.Tip;
-                        Emit(MatchEventKind.AimChanged, seat, direction: command.Direction, tip: command.Tip);
+                        Emit(MatchEventKind.AimUpdated, seat, direction: command.Direction, tip: command.Tip);
                     }
                     break;
                 case MatchCommandKind.PlaceCue:
@@ -115,7 +115,7 @@ namespace Seldavan
                     simulation.Shoot(command.Direction, PoolSimulation.ShotSpeed(command.Power), command.Tip, elevation);
                     aimDirection = command.Direction; aimTip = Vector2.zero;
                     phase = MatchPhase.ShotInMotion; reportedPockets = 0;
-                    Emit(MatchEventKind.ShotStarted, seat, direction: command.Direction, tip: command.Tip, power: command.Power, elevation: elevation);
+                    Emit(MatchEventKind.ShotCommitted, seat, direction: command.Direction, tip: command.Tip, power: command.Power, elevation: elevation);
                     result = MatchCommandResult.Accepted;
                     break;
                 default: return MatchCommandResult.InvalidValue;

@@ -46,6 +46,7 @@ namespace Seldavan
 
         public sealed class Ball
         {
+            public const float Radius = PoolSimulation.Radius;
             public int Number;
             public Vector2 Position;
             public Vector2 Velocity;
@@ -245,8 +246,6 @@ namespace Seldavan
             return true;
         }
     }
-
-    public enum ShotHighlightKind { Bank, Kick, Pass, Double, Triple, Clean, Skewer }
 
     public static class ShotHighlights
     {
