@@ -94,14 +94,16 @@ namespace UnityPlayer
             Boot(typeof(Seldavan.MatchServerBootstrap).Assembly);
             var clock = Stopwatch.StartNew();
             double last = 0;
-            string shown = "";
+            string shown = "", previous = null;
             while (Application.quitCode == null)
             {
                 if (Time.time >= holdUntil && GUI.pendingClick == null && GUI.pendingText == null && input.TryTake(out string line)) Command(line);
                 double now = clock.Elapsed.TotalSeconds;
                 string screen = Frame((float)Math.Min(now - last, .1));
                 last = now;
-                if (screen != shown) { Console.WriteLine("----\n" + screen); shown = screen; }
+                // A screen is printed once two frames in a row agree, so a frame changed halfway by a click is not shown.
+                if (screen == previous && screen != shown) { Console.WriteLine("----\n" + screen); shown = screen; }
+                previous = screen;
                 Thread.Sleep(Math.Max(0, 16 - (int)((clock.Elapsed.TotalSeconds - now) * 1000)));
             }
             return Shutdown();
