@@ -16,9 +16,8 @@ namespace UnityEngine
         public TextAnchor alignment;
         public int fontSize;
         public FontStyle fontStyle;
-        public bool wordWrap;
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; }
+        public GUIStyle(GUIStyle other) { alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; }
     }
 
     public sealed class GUISkin { public GUIStyle box = new GUIStyle(), label = new GUIStyle(), button = new GUIStyle(), textField = new GUIStyle(); }

@@ -50,7 +50,7 @@ namespace UnityEngine.Rendering.Universal
 
 namespace UnityEngine.EventSystems
 {
-    public class PointerEventData { public Vector2 position, delta, pressPosition; }
+    public class PointerEventData { public Vector2 position, delta; }
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IDragHandler { void OnDrag(PointerEventData eventData); }
     public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }

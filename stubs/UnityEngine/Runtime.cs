@@ -54,7 +54,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
@@ -69,9 +68,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Values[key] = value.ToString();
         public static void Save() => System.IO.File.WriteAllText(File, JsonConvert.SerializeObject(Values));
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     // Unity's rule: an object's public instance fields, inherited ones first, never properties; enums as numbers.
     public static class JsonUtility

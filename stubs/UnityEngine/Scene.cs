@@ -146,8 +146,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Quaternion rotation
@@ -190,7 +188,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => FindObjectsByType<Camera>().Length > 0 ? FindObjectsByType<Camera>()[0] : null;
         public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 16f / 9f;
         public Color backgroundColor { get; set; }
@@ -240,10 +237,8 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public AudioClip clip { get; set; }
-        public bool isPlaying { get; private set; }
-        public int oneShots { get; private set; }
-        public void Play() => isPlaying = clip != null;
-        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) oneShots++; }
+        public void Play() { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     public sealed class Shader : Object
@@ -260,13 +255,11 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; properties = new Dictionary<string, object>(source.properties); keywords = new HashSet<string>(source.keywords); }
         public Color color { get => properties.TryGetValue("_Color", out object c) ? (Color)c : Color.white; set => properties["_Color"] = value; }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => properties.TryGetValue("_MainTex_ST", out object s) ? (Vector2)s : Vector2.one; set => properties["_MainTex_ST"] = value; }
+        public Vector2 mainTextureScale { get => properties.TryGetValue("_MainTex_ST", out object s) ? (Vector2)s : new Vector2(1f, 1f); set => properties["_MainTex_ST"] = value; }
         public void SetFloat(string property, float value) => properties[property] = value;
-        public float GetFloat(string property) => properties.TryGetValue(property, out object v) ? (float)v : 0f;
         public void SetTexture(string property, Texture value) => properties[property] = value;
         public Texture GetTexture(string property) => properties.TryGetValue(property, out object t) ? t as Texture : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17 }
@@ -290,7 +283,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = Filled(Color.white);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4) { name = "White" }; for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c; return t; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -299,7 +291,6 @@ namespace UnityEngine
         readonly Color[][] faces = new Color[6][];
         public Cubemap(int size, TextureFormat format, bool mipChain) { width = height = size; }
         public void SetPixels(Color[] colors, CubemapFace face) => faces[(int)face] = (Color[])colors.Clone();
-        public Color[] GetPixels(CubemapFace face) => faces[(int)face];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
