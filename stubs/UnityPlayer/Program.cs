@@ -95,14 +95,22 @@ namespace UnityPlayer
             var clock = Stopwatch.StartNew();
             double last = 0;
             string shown = "", previous = null;
+            bool settled = false;
+            int frames = 0;
             while (Application.quitCode == null)
             {
-                if (Time.time >= holdUntil && GUI.pendingClick == null && GUI.pendingText == null && input.TryTake(out string line)) Command(line);
+                // The next line waits until the last one has acted and the screen it left is settled and printed.
+                if (Time.time >= holdUntil && settled && input.TryTake(out string line)) { Command(line); settled = false; frames = 2; }
                 double now = clock.Elapsed.TotalSeconds;
                 string screen = Frame((float)Math.Min(now - last, .1));
                 last = now;
-                // A screen is printed once two frames in a row agree, so a frame changed halfway by a click is not shown.
-                if (screen == previous && screen != shown) { Console.WriteLine("----\n" + screen); shown = screen; }
+                if (GUI.pendingClick == null && GUI.pendingText == null && frames > 0) frames--;
+                // A screen counts once two frames in a row agree, so a frame changed halfway by a click is not shown.
+                if (frames == 0 && screen == previous)
+                {
+                    if (screen != shown) { Console.WriteLine("----\n" + screen); shown = screen; }
+                    settled = true;
+                }
                 previous = screen;
                 Thread.Sleep(Math.Max(0, 16 - (int)((clock.Elapsed.TotalSeconds - now) * 1000)));
             }
