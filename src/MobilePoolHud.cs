@@ -30,7 +30,7 @@ namespace Seldavan
         LocalPlayerProfile[] players;
         long commandNumber, lastEvent;
         int racks, shotSeat;
-        float aimAngle, power, elevation, botWait;
+        float aimAngle, power, elevation, visible, botWait;
         Vector2 tip, spot;
 
         public string SoundLabel => UiLocalization.Translate(soundOn ? "Звук · включён" : "Звук · выключен");
@@ -62,8 +62,7 @@ namespace Seldavan
             cueBody = Body("Cue stick", PrimitiveType.Cylinder, new Vector3(0f, -2f, 0f), new Vector3(1f / 90.909091f, 1f / 3.125f, 1f / 90.909091f)).transform;
             local.Rack(7);
             foreach (PoolSimulation.Ball ball in local.Balls)
-                balls[ball.Number] = Body("Ball " + ball.Number, PrimitiveType.Sphere, Vector3.zero, Vector3.one * (2f * PoolSimulation.Radius));
-            MoveBalls(BallStates(local));
+                balls[ball.Number] = Body("Ball " + ball.Number, PrimitiveType.Sphere, new Vector3(ball.Position.x, PoolSimulation.Radius, ball.Position.y), Vector3.one * (2f * PoolSimulation.Radius));
             BilliardsArt.Install(view);
             foreach (PoolSimulation.Ball ball in local.Balls) BilliardsArt.DressBall(balls[ball.Number], ball.Number);
             view.transform.rotation = View;
@@ -92,13 +91,6 @@ namespace Seldavan
         }
 
         HudPointer Pointer(string name) => new GameObject(name, typeof(HudPointer)).GetComponent<HudPointer>();
-
-        static MatchBallState[] BallStates(PoolSimulation sim)
-        {
-            var states = new MatchBallState[sim.Balls.Count];
-            for (int i = 0; i < states.Length; i++) states[i] = new MatchBallState { Number = sim.Balls[i].Number, Position = sim.Balls[i].Position, InPlay = sim.Balls[i].InPlay };
-            return states;
-        }
 
         void MoveBalls(MatchBallState[] states)
         {
@@ -230,7 +222,7 @@ namespace Seldavan
             if (HumanTurn && snapshot.Phase == MatchPhase.Aiming)
             {
                 CueClearance.Solve(local, Aim, tip, 0f, out elevation);
-                float visible = CueClearance.VisibleLength(local, Aim, tip, elevation, CueClearance.Length);
+                visible = CueClearance.VisibleLength(local, Aim, tip, elevation, CueClearance.Length);
                 cueBody.localScale = new Vector3(1f / 90.909091f, visible / CueClearance.Length / 3.125f, 1f / 90.909091f);
                 cueBody.rotation = Quaternion.Euler(90f + elevation, Mathf.Atan2(Aim.x, Aim.y) * Mathf.Rad2Deg, 0f);
                 cueBody.position = CueClearance.Contact(local.Cue.Position, Aim, tip) - CueClearance.Direction(Aim, elevation) * (visible * .5f);
@@ -239,10 +231,9 @@ namespace Seldavan
             botWait += Time.deltaTime;
             if (botWait < 1f) return;
             botWait = 0f;
-            var rotationSession = session as AlternatingRotationSession;
             if (snapshot.Phase == MatchPhase.BallInHand)
             {
-                bool placed = rotation ? BotShotPlanner.TryPlaceRotationCue(local, snapshot.TargetBall, rotationSession.KitchenPlacement, level, out Vector2 at) : BotShotPlanner.TryPlaceCue(local, rules, out at);
+                bool placed = rotation ? BotShotPlanner.TryPlaceRotationCue(local, snapshot.TargetBall, KitchenOnly, level, out Vector2 at) : BotShotPlanner.TryPlaceCue(local, rules, out at);
                 Send(new MatchCommand { Kind = MatchCommandKind.PlaceCue, CuePosition = placed ? at : new Vector2(-.8f, 0f) });
                 return;
             }
@@ -331,7 +322,7 @@ namespace Seldavan
                 return;
             }
             GUI.Label(new Rect(20f, h - 60f, 700f, 30f), T("ПО СТОЛУ — ПРИЦЕЛ · КИЙ — СИЛА · ТОЧКА — ВРАЩЕНИЕ"));
-            if (CueClearance.VisibleLength(local, Aim, tip, elevation, CueClearance.Length) < CueClearance.Length) GUI.Label(new Rect(20f, h - 100f, 700f, 30f), T("Кий укорочен · удар доступен"));
+            if (visible < CueClearance.Length) GUI.Label(new Rect(20f, h - 100f, 700f, 30f), T("Кий укорочен · удар доступен"));
             gui.ActionFace(new Rect(w - 130f, h - 330f, 110f, 220f), T("ТЯНИ ↓"), T("СИЛА") + " " + Mathf.RoundToInt(power * 100f) + "%");
             gui.PowerTrack(new Rect(w - 400f, h - 90f, 260f, 40f), power);
             gui.TipRing(new Rect(w - 130f, h - 100f, 80f, 80f));

@@ -27,11 +27,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            if (original is GameObject go) { GameObject copy = Clone(go, parent); copy.name = go.name + "(Clone)"; return copy as T; }
-            if (original is Component c) return Instantiate(c.gameObject, parent, worldPositionStays).GetComponent(c.GetType()) as T;
-            return (T)original.MemberwiseClone();
+            GameObject copy = Clone(original, parent); copy.name = original.name + "(Clone)"; return copy;
         }
 
         static GameObject Clone(GameObject original, Transform parent)
@@ -311,7 +309,8 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         public static T Load<T>(string path) where T : Object
         {
-            if (loaded.TryGetValue(typeof(T).Name + ":" + path, out Object cached)) return cached as T;
+            string key = typeof(T).Name + ":" + path;
+            if (loaded.TryGetValue(key, out Object cached)) return cached as T;
             string folder = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path) ?? "");
             if (!Directory.Exists(folder) || Directory.GetFiles(folder, Path.GetFileName(path) + ".*").Length == 0) return null;
             Object asset;
@@ -325,7 +324,7 @@ namespace UnityEngine
             else if (typeof(T) == typeof(Texture2D)) asset = new Texture2D(1, 1);
             else asset = (Object)Activator.CreateInstance(typeof(T), true);
             asset.name = Path.GetFileName(path);
-            loaded[typeof(T).Name + ":" + path] = asset;
+            loaded[key] = asset;
             return (T)asset;
         }
     }
