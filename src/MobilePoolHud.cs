@@ -126,7 +126,7 @@ namespace Seldavan
         {
             string id = Guid.NewGuid().ToString("N");
             // Rotation's Alternate starter: the first player changes from rack to rack.
-            session = rotation ? new AlternatingRotationSession(id, racks % 2, RotationConfig.Default) : new MatchSession(id, 0, 7, solo ? 60f : 300f);
+            session = rotation ? new AlternatingRotationSession(id, racks % 2, RotationConfig.Default) : new MatchSession(id);
             racks++; commandNumber = lastEvent = 0; aimAngle = 0f; notice = result = null; replaying = rackEnded = starterNoted = false; shotBefore = null;
             snapshot = session.Snapshot(); Mirror(snapshot); rules.ApplySnapshot(snapshot);
             recorder.BeginRack(snapshot);
@@ -285,7 +285,7 @@ namespace Seldavan
             if (gui.Button(new Rect(x + 210f, y, 180f, 34f), SoundLabel)) soundOn = !soundOn;
             if (gui.Button(new Rect(x + 400f, y, 180f, 34f), T("Поделиться журналом")))
             {
-                try { notice = PlaytestRecorder.ExportLatest(logFolder); }
+                try { notice = PlaytestRecorder.ExportLatest(logFolder); if (PlaytestRecorder.LatestPath(logFolder) is string log) BrowserStorage.DownloadLog(File.ReadAllText(log), Path.GetFileName(log)); }
                 catch (Exception e) { notice = "Ошибка экспорта: " + e.Message; }
             }
             if (notice != null) GUI.Label(new Rect(x + 20f, y + 44f, 560f, 30f), T(notice));

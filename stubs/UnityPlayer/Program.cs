@@ -104,7 +104,12 @@ namespace UnityPlayer
                 double now = clock.Elapsed.TotalSeconds;
                 string screen = Frame((float)Math.Min(now - last, .1));
                 last = now;
-                if (GUI.pendingClick == null && GUI.pendingText == null && frames > 0) frames--;
+                // A line that the frames after it left untaken is dropped, so the next one can come.
+                if (frames > 0 && --frames == 0 && (GUI.pendingClick != null || GUI.pendingText != null))
+                {
+                    Console.Error.WriteLine(GUI.pendingClick != null ? "No button captioned " + GUI.pendingClick : "No text field on the screen");
+                    GUI.pendingClick = GUI.pendingText = null;
+                }
                 // A screen counts once two frames in a row agree, so a frame changed halfway by a click is not shown.
                 if (frames == 0 && screen == previous)
                 {
