@@ -285,7 +285,7 @@ namespace Seldavan
             if (gui.Button(new Rect(x + 210f, y, 180f, 34f), SoundLabel)) soundOn = !soundOn;
             if (gui.Button(new Rect(x + 400f, y, 180f, 34f), T("Поделиться журналом")))
             {
-                try { notice = PlaytestRecorder.ExportLatest(logFolder); if (PlaytestRecorder.LatestPath(logFolder) is string log) BrowserStorage.DownloadLog(File.ReadAllText(log), Path.GetFileName(log)); }
+                try { notice = PlaytestRecorder.ExportLatest(logFolder); }
                 catch (Exception e) { notice = "Ошибка экспорта: " + e.Message; }
             }
             if (notice != null) GUI.Label(new Rect(x + 20f, y + 44f, 560f, 30f), T(notice));

@@ -159,7 +159,8 @@ namespace Seldavan
         {
             string p = LatestPath(directory);
             if (p == null) return "Пока нет данных для экспорта";
-            GUIUtility.systemCopyBuffer = File.ReadAllText(p);
+            string body = File.ReadAllText(p);
+            GUIUtility.systemCopyBuffer = body; BrowserStorage.DownloadLog(body, Path.GetFileName(p));
             return "JSONL скопирован · " + p;
         }
 
