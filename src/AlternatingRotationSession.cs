@@ -127,15 +127,15 @@ namespace Seldavan
             if (config.ShotSeconds == 0) return; shotSeconds = Mathf.Max(0, shotSeconds - .01f); if (shotSeconds > 0) return;
             int shooter = player; FoulCount++; foulType = "shot_timeout"; lastAward = 0; lastCounted = lastRespotted = Array.Empty<int>(); message = "Время на удар вышло · ход соперника";
             completed.Enqueue(new RotationShotRecord { WasShot = false, Shooter = shooter, TargetBefore = target, ScoreBefore = (int[])points.Clone(), ScoreAfter = (int[])points.Clone(), Potted = Array.Empty<int>(), Counted = Array.Empty<int>(), Respotted = Array.Empty<int>(), FoulType = foulType, DecisionSeconds = decisionSeconds, ClockBefore = clocks[shooter] + decisionSeconds, ClockAfter = clocks[shooter], StateBefore = BallStates(), StateAfter = BallStates(), Combos = Array.Empty<string>() });
-            Emit(MatchEventKind.Foul, shooter); Emit(MatchEventKind.TurnResolved, shooter); CompleteTurn();
+            Emit(MatchEventKind.Foul, shooter); Emit(MatchEventKind.TurnResolved, shooter); CompleteTurn(phase == MatchPhase.BallInHand);
         }
 
         void FinishBreak()
         {
             breaking = false; var potted = new List<int>();
             foreach (var p in simulation.Pocketed) if (p.Number != 0) potted.Add(p.Number);
-            Respot(potted); if (!simulation.Cue.InPlay) { simulation.Cue.InPlay = true; simulation.Cue.Position = new Vector2(-.28f * 2, 0); }
-            simulation.ResetShot(); phase = MatchPhase.Aiming; message = "Цель №1"; shotSeconds = config.ShotSeconds; Emit(MatchEventKind.TurnStarted, player);
+            Respot(potted); if (!simulation.Cue.InPlay) { if (simulation.IsFree(new Vector2(-.28f * 2, 0))) { simulation.Cue.InPlay = true; simulation.Cue.Position = new Vector2(-.28f * 2, 0); } else kitchenPlacement = true; }
+            simulation.ResetShot(); phase = simulation.Cue.InPlay ? MatchPhase.Aiming : MatchPhase.BallInHand; message = "Цель №1"; shotSeconds = config.ShotSeconds; Emit(MatchEventKind.TurnStarted, player);
         }
 
         void FinishShot()

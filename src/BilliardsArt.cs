@@ -76,7 +76,7 @@ public static class BilliardsArt
             var tex=new Texture2D(128,64,TextureFormat.RGBA32,true){name="Ball "+number+" colour and stripe"};
             for (int y=0;y<tex.height;y++) for (int x=0;x<tex.width;x++)
             {
-                float v=(y+.5f)/tex.height,stripe=number>8?1-Mathf.SmoothStep(.16f,.19f,Mathf.Abs(v-.5f)):1;
+                float v=(y+.5f)/tex.height,stripe=number>8?1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(.16f,.19f,Mathf.Abs(v-.5f))):1;
                 tex.SetPixel(x,y,Color.Lerp(colours[0],colour,stripe));
             }
             tex.Apply(); material.mainTexture=tex; balls[number]=material;
@@ -227,7 +227,7 @@ public static class BilliardsArt
                 float a=(x+.5f)*2/size-1,b=(y+.5f)*2/size-1;Vector3 n;
                 switch(face){case 0:n=new Vector3(1,-b,-a);break;case 1:n=new Vector3(-1,-b,a);break;case 2:n=new Vector3(a,1,b);break;case 3:n=new Vector3(a,-1,-b);break;case 4:n=new Vector3(a,-b,1);break;default:n=new Vector3(-a,-b,-1);break;}
                 n.Normalize();Color c=Color.Lerp(new Color(.09f,.065f,.04f),new Color(.2f,.23f,.23f),n.y*.5f+.5f);
-                float panel=Mathf.SmoothStep(.65f,.72f,n.y)*(1-Mathf.SmoothStep(.22f,.3f,Mathf.Abs(n.z)));
+                float panel=Mathf.SmoothStep(0,1,Mathf.InverseLerp(.65f,.72f,n.y))*(1-Mathf.SmoothStep(0,1,Mathf.InverseLerp(.22f,.3f,Mathf.Abs(n.z))));
                 c+=new Color(2.8f,2.4f,1.7f)*panel; pixels[y*size+x]=c;
             }
             cubemap.SetPixels(pixels,(CubemapFace)face);

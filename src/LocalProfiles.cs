@@ -40,7 +40,7 @@ namespace Seldavan
                 data = JsonUtility.FromJson<LocalProfileFile>(File.ReadAllText(path));
                 if (data == null || data.profiles == null) throw new InvalidDataException("Invalid profiles file");
             }
-            catch (Exception ex) { Debug.LogError("Could not read local profiles: " + ex.Message); data = new LocalProfileFile(); }
+            catch (Exception ex) { Debug.LogError("Could not read local profiles: " + ex.Message); File.Move(path, path + ".unreadable", true); data = new LocalProfileFile(); }
         }
 
         public LocalPlayerProfile Find(string id) => data.profiles.Find(p => p.id == id);

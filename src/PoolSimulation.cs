@@ -269,7 +269,7 @@ namespace Seldavan
             if (skewer) result.Add(ShotHighlightKind.Skewer);
             else if (pass) result.Add(ShotHighlightKind.Pass);
             else if (bank) result.Add(ShotHighlightKind.Bank);
-            else if (sim.CueRailBeforeContact) result.Add(ShotHighlightKind.Kick);
+            else if (sim.CueRailBeforeContact && pocketed > 0) result.Add(ShotHighlightKind.Kick);
             if (result.Count == 0 && pocketed > 0) result.Add(ShotHighlightKind.Clean);
             return result;
         }

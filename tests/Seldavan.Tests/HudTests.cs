@@ -55,6 +55,8 @@ namespace Seldavan.Tests
             foreach (int number in new[] { 0, 1, 2, 3, 4, 5, 6, 8 }) Assert.Equal("Polished phenolic ball " + number, Body("Ball " + number).sharedMaterial.name);
             Assert.Null(GameObject.Find("Ball 7"));
             Assert.Equal(2f * PoolSimulation.Radius, GameObject.Find("Ball 1").transform.localScale.x, 5);
+            Color[][] room = Table.Private<Color[][]>(RenderSettings.customReflectionTexture, "faces");
+            Assert.True(room[(int)CubemapFace.PositiveY][32 * 64 + 32].r > 2f && room[(int)CubemapFace.NegativeY][32 * 64 + 32].r < 1f);
             Vector3 toTable = -camera.transform.position;
             Assert.Equal(CameraFraming.RequiredDistance(camera.transform.rotation, Vector3.zero, camera.fieldOfView, camera.aspect), toTable.magnitude, 3);
             Assert.True(Vector3.Dot(toTable.normalized, camera.transform.rotation * Vector3.forward) > .999f);

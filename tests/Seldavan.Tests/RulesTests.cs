@@ -167,6 +167,13 @@ namespace Seldavan.Tests
             var events = new List<MatchEvent>();
             session.EventsSince(0, events);
             Assert.Equal(MatchEventKind.TurnStarted, events.Single().Kind);
+
+            // A scratch on the break with a ball on the cue's spot leaves the breaker the cue ball in hand in the kitchen.
+            var onSpot = new AlternatingRotationSession("r", 0, RotationConfig.Default);
+            Arranged(onSpot, (1, -0.56f, 0f), (2, 0.5f, 0.3f));
+            for (int i = 0; i < 5000 && onSpot.Snapshot().Phase == MatchPhase.ShotInMotion; i++) onSpot.Step();
+            Assert.Equal(MatchPhase.BallInHand, onSpot.Snapshot().Phase);
+            Assert.True(onSpot.KitchenPlacement);
         }
 
         [Fact]
@@ -220,6 +227,13 @@ namespace Seldavan.Tests
             Assert.False(timeout.WasShot);
             Assert.Equal("shot_timeout", timeout.FoulType);
             Assert.Equal(1, shotClock.Snapshot().Player);
+
+            var inHand = AfterBreak(new RotationConfig { PlayerSeconds = 600, ShotSeconds = 1 });
+            Arranged(inHand, (0, 1.0f, -0.44f), (1, -0.5f, 0.3f));
+            Shoot(inHand, 0, Table.Corner, 0.4f);
+            for (int i = 0; i < 101; i++) inHand.Step();
+            Assert.Equal(0, inHand.Snapshot().Player);
+            Assert.Equal(MatchPhase.BallInHand, inHand.Snapshot().Phase);
 
             var playerClock = AfterBreak(new RotationConfig { PlayerSeconds = 1 });
             for (int i = 0; i < 101; i++) playerClock.Step();
