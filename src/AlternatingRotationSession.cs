@@ -112,19 +112,19 @@ namespace Seldavan
             if (phase == MatchPhase.Finished || phase == MatchPhase.Faulted) return; tick++;
             if (!breaking)
             {
-                clocks[player] = Mathf.Max(0, clocks[player] - .01f);
+                clocks[player] = Mathf.Max(0, clocks[player] - MatchSession.FixedStep);
                 if (clocks[player] <= 0) { LoseOnClock(); return; }
             }
             if (phase == MatchPhase.ShotInMotion)
             {
-                simulation.Step(.01f);
-                if (!breaking && simulation.Cue.InPlay && simulation.Cue.Height > PoolSimulation.Ball.Radius * .75f && (Mathf.Abs(simulation.Cue.Position.x) > .5f * 2.24f + PoolSimulation.Ball.Radius || Mathf.Abs(simulation.Cue.Position.y) > .5f * 1.12f + PoolSimulation.Ball.Radius)) { simulation.Cue.InPlay = false; simulation.Cue.Velocity = Vector2.zero; }
+                simulation.Step(MatchSession.FixedStep);
+                if (!breaking && simulation.Cue.InPlay && simulation.Cue.Height > PoolSimulation.Ball.Radius * .75f && (Mathf.Abs(simulation.Cue.Position.x) > PoolSimulation.HalfLength + PoolSimulation.Ball.Radius || Mathf.Abs(simulation.Cue.Position.y) > PoolSimulation.HalfWidth + PoolSimulation.Ball.Radius)) { simulation.Cue.InPlay = false; simulation.Cue.Velocity = Vector2.zero; }
                 if (!breaking) while (reportedPockets < simulation.Pocketed.Count) { var p = simulation.Pocketed[reportedPockets++]; Emit(MatchEventKind.BallPocketed, player, p.Number, p.Pocket); }
                 if (simulation.Settled) { if (breaking) FinishBreak(); else FinishShot(); }
                 return;
             }
-            decisionSeconds += .01f;
-            if (config.ShotSeconds == 0) return; shotSeconds = Mathf.Max(0, shotSeconds - .01f); if (shotSeconds > 0) return;
+            decisionSeconds += MatchSession.FixedStep;
+            if (config.ShotSeconds == 0) return; shotSeconds = Mathf.Max(0, shotSeconds - MatchSession.FixedStep); if (shotSeconds > 0) return;
             int shooter = player; FoulCount++; foulType = "shot_timeout"; lastAward = 0; lastCounted = lastRespotted = Array.Empty<int>(); message = "Время на удар вышло · ход соперника";
             completed.Enqueue(new RotationShotRecord { WasShot = false, Shooter = shooter, TargetBefore = target, ScoreBefore = (int[])points.Clone(), ScoreAfter = (int[])points.Clone(), Potted = Array.Empty<int>(), Counted = Array.Empty<int>(), Respotted = Array.Empty<int>(), FoulType = foulType, DecisionSeconds = decisionSeconds, ClockBefore = clocks[shooter] + decisionSeconds, ClockAfter = clocks[shooter], StateBefore = BallStates(), StateAfter = BallStates(), Combos = Array.Empty<string>() });
             Emit(MatchEventKind.Foul, shooter); Emit(MatchEventKind.TurnResolved, shooter); CompleteTurn(phase == MatchPhase.BallInHand);
@@ -227,7 +227,7 @@ namespace Seldavan
 
         public MatchSnapshot Snapshot() => new MatchSnapshot
         {
-            MatchId = id, ProtocolVersion = 2, PhysicsVersion = 2, Tick = tick, LastEvent = nextEvent, Phase = phase, Player = player, AimDirection = aimDirection, AimTip = aimTip, TurnSeconds = shotSeconds,
+            MatchId = id, ProtocolVersion = MatchSession.ProtocolVersion, PhysicsVersion = MatchSession.PhysicsVersion, Tick = tick, LastEvent = nextEvent, Phase = phase, Player = player, AimDirection = aimDirection, AimTip = aimTip, TurnSeconds = shotSeconds,
             Points = (int[])points.Clone(), Pots = (int[])pots.Clone(), Break = breaking, Winner = winner, Draw = false, Message = message,
             LastAward = lastAward, LastPots = lastCounted.Length, LastPocket = lastPocket, LastScoringBall = lastScoringBall, Balls = BallStates(),
             RulesetId = AlternatingRotationRules.Id, TargetBall = target, PlayerSeconds = (float[])clocks.Clone(), ShotSeconds = shotSeconds,

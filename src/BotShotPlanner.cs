@@ -62,7 +62,7 @@ namespace Seldavan
                 {
                     PoolSimulation shot = simulation.Copy();
                     shot.Shoot(dir, strength, Vector2.zero, 0);
-                    for (int i = 0; i < 1100 && !shot.Settled; i++) shot.Step(0.01f);
+                    for (int i = 0; i < 1100 && !shot.Settled; i++) shot.Step(MatchSession.FixedStep);
                     if (shot.FirstContact != target) candidate -= 100;
                     if (!shot.Cue.InPlay) candidate -= 80;
                     if (!shot.RailAfterContact && shot.Pocketed.Count == 0) candidate -= 60;
@@ -193,7 +193,7 @@ namespace Seldavan
     {
         PoolSimulation shot = simulation.Copy();
         shot.Shoot(candidate.Direction, strength, Vector2.zero, 0);
-        for (int i = 0; i < 1100 && !shot.Settled; i++) shot.Step(0.01f);
+        for (int i = 0; i < 1100 && !shot.Settled; i++) shot.Step(MatchSession.FixedStep);
         float score = 12 - candidate.Score * 2 - strength * .35f;
         if (shot.FirstContact != candidate.Ball) score += shot.FirstContact >= 0 && rules.Eligible(shot.FirstContact, simulation) ? -18 : -250;
         if (!shot.Cue.InPlay) score -= 500;

@@ -65,7 +65,7 @@ namespace Seldavan
         private MatchPhase phase;
         private bool faulted;
 
-        public MatchSession(string id, int breaker = 0, int objectBallCount = 7, float secondsPerTurn = 60f)
+        public MatchSession(string id, int breaker = 0, int objectBallCount = 7, float secondsPerTurn = TurnDuration)
         {
             if (string.IsNullOrWhiteSpace(id)) throw new ArgumentException("Match id required", nameof(id));
             if (breaker < 0 || breaker > 1) throw new ArgumentOutOfRangeException(nameof(breaker));

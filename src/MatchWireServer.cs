@@ -114,15 +114,15 @@ namespace Seldavan
                 using (var stream = tcp.GetStream())
                     while (running)
                 {
-                    string frame = MatchWireCodec.ReadFrame(stream, 4096);
+                    string frame = MatchWireCodec.ReadFrame(stream, MatchWireCodec.MaxRequestBytes);
                     if (frame == null) break;
                     MatchWireRequest request;
                     try { request = JsonUtility.FromJson<MatchWireRequest>(frame); }
-                    catch { MatchWireCodec.WriteFrame(stream, JsonUtility.ToJson(Fail("bad_json", "Invalid JSON")), 32768); continue; }
+                    catch { MatchWireCodec.WriteFrame(stream, JsonUtility.ToJson(Fail("bad_json", "Invalid JSON")), MatchWireCodec.MaxResponseBytes); continue; }
                     var pending = new Pending { Request = request };
                     requests.Enqueue(pending);
                     if (!pending.Done.Wait(15000)) break;
-                    MatchWireCodec.WriteFrame(stream, JsonUtility.ToJson(pending.Response), 32768);
+                    MatchWireCodec.WriteFrame(stream, JsonUtility.ToJson(pending.Response), MatchWireCodec.MaxResponseBytes);
                     pending.Done.Dispose();
                 }
             }
@@ -134,7 +134,7 @@ namespace Seldavan
 
         MatchWireResponse Handle(MatchWireRequest request)
         {
-            if (request == null || request.version != 2)
+            if (request == null || request.version != MatchSession.ProtocolVersion)
                 return Fail("version", "Unsupported protocol version");
             if (request.type == "create")
             {

@@ -110,7 +110,7 @@ namespace Seldavan
             ResetShot();
             direction.Normalize();
             tipOffset = Vector2.ClampMagnitude(tipOffset, 0.82f);
-            speed = Mathf.Clamp(speed, 0.2f, 4.5f);
+            speed = Mathf.Clamp(speed, MinimumShotSpeed, 4.5f);
             cueElevation = Mathf.Clamp(cueElevation, 0f, 55f);
             Vector2 tangent = new Vector2(-direction.y, direction.x);
             Vector2 hitDirection = (direction - tangent * tipOffset.x * 0.055f).normalized;

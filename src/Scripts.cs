@@ -94,9 +94,9 @@ namespace Seldavan
         public void BeginRack(MatchSnapshot snapshot)
         {
             rackId = Guid.NewGuid().ToString("N"); rackStartTick = snapshot.Tick; breakerId = players[snapshot.Player].id; starterId = null;
-            if (activeRuleset == "SELDAVAN_ALTERNATING_ROTATION_0_1") starterId = players[snapshot.Starter].id;
+            if (activeRuleset == AlternatingRotationRules.Id) starterId = players[snapshot.Starter].id;
             shotCount = 0; doubleCount = tripleCount = 0; fouls[0] = fouls[1] = 0;
-            Append(new RackStart { type = "rack_start", rack_id = rackId, ruleset_id = activeRuleset, ball_count = snapshot.Balls.Length - 1, breaker = activeRuleset == "SELDAVAN_ALTERNATING_ROTATION_0_1" ? "neutral_auto" : breakerId, starter = starterId });
+            Append(new RackStart { type = "rack_start", rack_id = rackId, ruleset_id = activeRuleset, ball_count = snapshot.Balls.Length - 1, breaker = activeRuleset == AlternatingRotationRules.Id ? "neutral_auto" : breakerId, starter = starterId });
         }
 
         public void NoteStarter(int seat)
@@ -117,7 +117,7 @@ namespace Seldavan
             if (!foul && !before.Break && after.Points[seat] > before.Points[seat])
                 foreach (int ball in pocketed) if (ball != 0) credited.Add(ball);
             string[] combos = credited.Count >= 3 ? new[] { "triple_or_more" } : credited.Count == 2 ? new[] { "double" } : Array.Empty<string>();
-            Append(new ShotEnd { type = "shot_end", rack_id = rackId, shot_number = shotCount, player = players[seat].id, decision_time_ms = Mathf.RoundToInt((60f - before.TurnSeconds) * 1000f), score_before = (int[])before.Points.Clone(), score_after = (int[])after.Points.Clone(), balls_remaining_before = Remaining(before), balls_remaining_after = Remaining(after), black_legal_before = BlackLegal(before), potted_balls = pocketed.ToArray(), credited_balls = credited.ToArray(), foul = foul, foul_reason = foul ? after.Message : null, ball_in_hand_next = after.Phase == MatchPhase.BallInHand, combo_events = combos, aim_angle = Mathf.Atan2(command.Direction.y, command.Direction.x) * Mathf.Rad2Deg, power = command.Power, spin = command.Tip, state_before = before.Balls, state_after = after.Balls });
+            Append(new ShotEnd { type = "shot_end", rack_id = rackId, shot_number = shotCount, player = players[seat].id, decision_time_ms = Mathf.RoundToInt((MatchSession.TurnDuration - before.TurnSeconds) * 1000f), score_before = (int[])before.Points.Clone(), score_after = (int[])after.Points.Clone(), balls_remaining_before = Remaining(before), balls_remaining_after = Remaining(after), black_legal_before = BlackLegal(before), potted_balls = pocketed.ToArray(), credited_balls = credited.ToArray(), foul = foul, foul_reason = foul ? after.Message : null, ball_in_hand_next = after.Phase == MatchPhase.BallInHand, combo_events = combos, aim_angle = Mathf.Atan2(command.Direction.y, command.Direction.x) * Mathf.Rad2Deg, power = command.Power, spin = command.Tip, state_before = before.Balls, state_after = after.Balls });
         }
 
         public void RecordRotationShot(RotationShotRecord shot)
@@ -141,7 +141,7 @@ namespace Seldavan
         public void EndRack(MatchSnapshot snapshot)
         {
             if (rackId == null) return; racksPlayed++;
-            Append(new RackEnd { type = "rack_end", rack_id = rackId, winner = snapshot.Winner >= 0 ? players[snapshot.Winner].id : null, breaker = activeRuleset == "SELDAVAN_ALTERNATING_ROTATION_0_1" ? "neutral_auto" : breakerId, starter = starterId, ruleset_id = activeRuleset, win_reason = snapshot.WinReason == "player_clock" ? "player_timeout" : activeRuleset == "SELDAVAN_ALTERNATING_ROTATION_0_1" ? "majority" : null, score = (int[])snapshot.Points.Clone(), fouls = (int[])fouls.Clone(), duration_ms = unchecked((int)((snapshot.Tick - rackStartTick) * 0.01f * 1000f)), rack_duration_ms = unchecked((int)((snapshot.Tick - rackStartTick) * 0.01f * 1000f)), shot_count = shotCount, total_shots = shotCount, foul_count = fouls[0] + fouls[1], final_score = (int[])snapshot.Points.Clone(), double_count = doubleCount, triple_count = tripleCount });
+            Append(new RackEnd { type = "rack_end", rack_id = rackId, winner = snapshot.Winner >= 0 ? players[snapshot.Winner].id : null, breaker = activeRuleset == AlternatingRotationRules.Id ? "neutral_auto" : breakerId, starter = starterId, ruleset_id = activeRuleset, win_reason = snapshot.WinReason == "player_clock" ? "player_timeout" : activeRuleset == AlternatingRotationRules.Id ? "majority" : null, score = (int[])snapshot.Points.Clone(), fouls = (int[])fouls.Clone(), duration_ms = unchecked((int)((snapshot.Tick - rackStartTick) * MatchSession.FixedStep * 1000f)), rack_duration_ms = unchecked((int)((snapshot.Tick - rackStartTick) * MatchSession.FixedStep * 1000f)), shot_count = shotCount, total_shots = shotCount, foul_count = fouls[0] + fouls[1], final_score = (int[])snapshot.Points.Clone(), double_count = doubleCount, triple_count = tripleCount });
         }
 
         public void RematchRequested(bool yes) { Append(new Rematch { type = "rematch_requested", rack_id = rackId, rematch_requested = yes }); if (yes) rematches++; }
@@ -216,15 +216,15 @@ namespace Seldavan
             for (int i = 0; i < events.Count && played < 3; i++)
             {
                 PoolSimulation.ImpactEvent ev = events[i];
-                int kind = (int)ev.Kind;
-                float cooldown = kind == 0 ? 0.018f : 0.045f;
-                if (Time.time - lastPlayed[kind] < cooldown) continue;
-                lastPlayed[kind] = Time.time;
+                PoolSimulation.ImpactKind kind = ev.Kind;
+                float cooldown = kind == PoolSimulation.ImpactKind.Ball ? 0.018f : 0.045f;
+                if (Time.time - lastPlayed[(int)kind] < cooldown) continue;
+                lastPlayed[(int)kind] = Time.time;
                 float normalized = Mathf.Clamp01(ev.Speed / 3.5f);
                 impacts.pitch = Mathf.Lerp(0.86f, 1.17f, normalized);
                 float volume = Mathf.Lerp(0.17f, 0.83f, normalized);
-                AudioClip synth = kind == 1 ? synthCushion : kind == 0 ? synthBall : synthPocket;
-                impacts.PlayOneShot(synth, kind == 2 ? volume * 0.85f : volume);
+                AudioClip synth = kind == PoolSimulation.ImpactKind.Cushion ? synthCushion : kind == PoolSimulation.ImpactKind.Ball ? synthBall : synthPocket;
+                impacts.PlayOneShot(synth, kind == PoolSimulation.ImpactKind.Pocket ? volume * 0.85f : volume);
                 played++;
             }
         }
