@@ -134,7 +134,7 @@ namespace Seldavan
         {
             breaking = false; var potted = new List<int>();
             foreach (var p in simulation.Pocketed) if (p.Number != 0) potted.Add(p.Number);
-            Respot(potted); if (!simulation.Cue.InPlay) { if (simulation.IsFree(new Vector2(-.28f * 2, 0))) { simulation.Cue.InPlay = true; simulation.Cue.Position = new Vector2(-.28f * 2, 0); } else kitchenPlacement = true; }
+            Respot(potted); if (!simulation.Cue.InPlay) { if (simulation.IsFree(new Vector2(-.56f, 0))) { simulation.Cue.InPlay = true; simulation.Cue.Position = new Vector2(-.56f, 0); } else kitchenPlacement = true; }
             simulation.ResetShot(); phase = simulation.Cue.InPlay ? MatchPhase.Aiming : MatchPhase.BallInHand; message = "Цель №1"; shotSeconds = config.ShotSeconds; Emit(MatchEventKind.TurnStarted, player);
         }
 
@@ -168,7 +168,7 @@ namespace Seldavan
                 }
             completed.Enqueue(new RotationShotRecord
             {
-                Shooter = shooter, TargetBefore = scoreBefore[0] + scoreBefore[1] < 6 ? TargetForScore(scoreBefore[0] + scoreBefore[1]) : 8,
+                Shooter = shooter, TargetBefore = TargetForScore(scoreBefore[0] + scoreBefore[1]),
                 ScoreBefore = scoreBefore, ScoreAfter = (int[])points.Clone(), Potted = potted.ToArray(), Counted = (int[])lastCounted.Clone(),
                 Respotted = (int[])lastRespotted.Clone(), FoulType = foulType, DecisionSeconds = decisionSeconds, ClockBefore = clockBefore,
                 ClockAfter = clocks[shooter], Command = committed, StateBefore = stateBefore, StateAfter = BallStates(), Combos = combos.ToArray()

@@ -110,12 +110,11 @@ namespace Seldavan
                     if (!ValidDirection(command.Direction) || !ValidTip(command.Tip) || !Finite(command.Power) ||
                         command.Power < FixedStep || command.Power > 1f || !Finite(command.Elevation) || command.Elevation < 0f || command.Elevation > 55f)
                         return MatchCommandResult.InvalidValue;
-                    var elevation = command.Elevation;
                     rules.BeginShot(simulation);
-                    simulation.Shoot(command.Direction, PoolSimulation.ShotSpeed(command.Power), command.Tip, elevation);
+                    simulation.Shoot(command.Direction, PoolSimulation.ShotSpeed(command.Power), command.Tip, command.Elevation);
                     aimDirection = command.Direction; aimTip = Vector2.zero;
                     phase = MatchPhase.ShotInMotion; reportedPockets = 0;
-                    Emit(MatchEventKind.ShotCommitted, seat, direction: command.Direction, tip: command.Tip, power: command.Power, elevation: elevation);
+                    Emit(MatchEventKind.ShotCommitted, seat, direction: command.Direction, tip: command.Tip, power: command.Power, elevation: command.Elevation);
                     result = MatchCommandResult.Accepted;
                     break;
                 default: return MatchCommandResult.InvalidValue;
@@ -219,7 +218,7 @@ namespace Seldavan
         public bool TryGet(string id, out MatchSession session) { return sessions.TryGetValue(id, out session); }
         public bool Remove(string id) { return sessions.Remove(id); }
 
-        public void StepAll(System.Action<string, Exception> onFault = null)
+        public void StepAll(Action<string, Exception> onFault = null)
         {
             foreach (var item in sessions)
             {

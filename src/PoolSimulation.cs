@@ -114,9 +114,8 @@ namespace Seldavan
             cueElevation = Mathf.Clamp(cueElevation, 0f, 55f);
             Vector2 tangent = new Vector2(-direction.y, direction.x);
             Vector2 hitDirection = (direction - tangent * tipOffset.x * 0.055f).normalized;
-            Vector2 spinDirection = direction;
             Cue.Velocity = hitDirection * speed * (1f - cueElevation / 180f);
-            Cue.SideSpin = tipOffset.x; Cue.TopSpin = tipOffset.y; Cue.SpinDirection = spinDirection;
+            Cue.SideSpin = tipOffset.x; Cue.TopSpin = tipOffset.y; Cue.SpinDirection = direction;
             Cue.Height = 0f; Cue.VerticalVelocity = cueElevation >= 20f && tipOffset.y < -0.22f && speed >= 1.5f ? speed * Mathf.Sin(cueElevation * Mathf.Deg2Rad) * 0.5f : 0f;
         }
 
