@@ -11,9 +11,9 @@ namespace Seldavan
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Launch()
         {
-            var server = false;
-            foreach (var arg in Environment.GetCommandLineArgs()) if (arg == "-seldavan-server") server = true;
-            if (!server) return;
+            var serverMode = false;
+            foreach (var arg in Environment.GetCommandLineArgs()) if (arg == "-seldavan-server") serverMode = true;
+            if (!serverMode) return;
             var root = new GameObject("Seldavan Dedicated Server");
             DontDestroyOnLoad(root);
             root.AddComponent<MatchServerBootstrap>();

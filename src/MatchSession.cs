@@ -108,7 +108,7 @@ namespace Seldavan
                 case MatchCommandKind.Shoot:
                     if (phase != MatchPhase.Aiming) return MatchCommandResult.InvalidPhase;
                     if (!ValidDirection(command.Direction) || !ValidTip(command.Tip) || !Finite(command.Power) ||
-                        command.Power < FixedStep || command.Power > 1f || !Finite(command.Elevation) || command.Elevation < 0f || command.Elevation > 55f)
+                        command.Power < 0.01f || command.Power > 1f || !Finite(command.Elevation) || command.Elevation < 0f || command.Elevation > 55f)
                         return MatchCommandResult.InvalidValue;
                     rules.BeginShot(simulation);
                     simulation.Shoot(command.Direction, PoolSimulation.ShotSpeed(command.Power), command.Tip, command.Elevation);

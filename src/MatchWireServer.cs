@@ -156,28 +156,28 @@ namespace Seldavan
                 return new MatchWireResponse { status = "ok", matchId = joinRoom.Match.Id, seat = 1,
                     token = joinRoom.Tokens[1], snapshot = joinRoom.Match.Snapshot() };
             }
-            Room room2;
-            if (string.IsNullOrEmpty(request.matchId) || !rooms.TryGetValue(request.matchId, out room2))
+            Room matchRoom;
+            if (string.IsNullOrEmpty(request.matchId) || !rooms.TryGetValue(request.matchId, out matchRoom))
                 return Fail("not_found", "Match not found");
-            int seat = request.token == room2.Tokens[0] ? 0
-                : room2.Joined && request.token == room2.Tokens[1] ? 1 : -1;
+            int seat = request.token == matchRoom.Tokens[0] ? 0
+                : matchRoom.Joined && request.token == matchRoom.Tokens[1] ? 1 : -1;
             if (seat < 0) return Fail("unauthorized", "Invalid seat token");
             if (request.type == "resume")
-                return new MatchWireResponse { status = "ok", matchId = room2.Match.Id, seat = seat,
-                    token = room2.Tokens[seat], snapshot = room2.Match.Snapshot() };
+                return new MatchWireResponse { status = "ok", matchId = matchRoom.Match.Id, seat = seat,
+                    token = matchRoom.Tokens[seat], snapshot = matchRoom.Match.Snapshot() };
             if (request.type == "command")
             {
-                MatchCommandResult result = room2.Match.Apply(seat, request.commandNumber, request.command);
+                MatchCommandResult result = matchRoom.Match.Apply(seat, request.commandNumber, request.command);
                 return new MatchWireResponse { status = result == MatchCommandResult.Accepted
-                    ? "ok" : "rejected", commandResult = result, matchId = room2.Match.Id,
-                    seat = seat, snapshot = room2.Match.Snapshot() };
+                    ? "ok" : "rejected", commandResult = result, matchId = matchRoom.Match.Id,
+                    seat = seat, snapshot = matchRoom.Match.Snapshot() };
             }
             if (request.type == "poll")
             {
                 var events = new List<MatchEvent>();
-                bool complete = room2.Match.EventsSince(request.afterEvent, events);
-                return new MatchWireResponse { status = "ok", matchId = room2.Match.Id, seat = seat,
-                    snapshot = room2.Match.Snapshot(), events = events.ToArray(), eventGap = !complete };
+                bool complete = matchRoom.Match.EventsSince(request.afterEvent, events);
+                return new MatchWireResponse { status = "ok", matchId = matchRoom.Match.Id, seat = seat,
+                    snapshot = matchRoom.Match.Snapshot(), events = events.ToArray(), eventGap = !complete };
             }
             return Fail("bad_request", "Unknown request type");
         }
